@@ -1,3 +1,4 @@
+// Example script (stand-in for a project's script): uses the engine stand-in's obsolete API.
 using Engine;
 
 public class Hero
