@@ -28,17 +28,15 @@ namespace CSharpUpdater
             var allowUnsafe = parameters.Parameters.TryGetValue("unsafe", out var isUnsafe) && isUnsafe == "+";
             var compilation = CSharpCompilation.Create(Path.GetFileNameWithoutExtension(parameters.OutputAssemblyPath), trees, references, new CSharpCompilationOptions(OutputKind.DynamicallyLinkedLibrary, allowUnsafe: allowUnsafe));
 
-            VisitedSourcesCount = 0;
             SkippedUpdatesInSameProject = false;
             var updated = new List<SourceFile>();
             for (var i = 0; i < sources.Length; i++)
             {
-                VisitedSourcesCount++;
-                var text = trees[i].GetText();
                 var changes = UpdatesIn(trees[i], compilation.GetSemanticModel(trees[i])).ToList();
                 if (changes.Count > 0)
-                    updated.Add(new SourceFile(sources[i].FileName, text.WithChanges(changes).ToString()));
+                    updated.Add(new SourceFile(sources[i].FileName, trees[i].GetText().WithChanges(changes).ToString()));
             }
+            VisitedSourcesCount = sources.Length;
             return updated;
         }
 
@@ -78,7 +76,8 @@ namespace CSharpUpdater
                 }
 
                 var assembly = symbol.ContainingAssembly.Name;
-                var configuration = symbol is ITypeSymbol ? configurations.ForType(assembly, FullName(symbol)) : configurations.ForMember(assembly, FullName(symbol));
+                var fullName = FullName(symbol);
+                var configuration = symbol is ITypeSymbol ? configurations.ForType(assembly, fullName) : configurations.ForMember(assembly, fullName);
                 if (configuration == null)
                     continue;
 
