@@ -18,8 +18,8 @@ namespace ScriptUpdater
         private const byte OutputPathArgumentIndex = 1;
         private const byte ConfigurationSourcesFilterArgumentIndex = 2;
         private const byte ResponseFileArgumentIndex = 3;
-        private const byte OutputMessageFilePath = 4;
-        private const byte LastValidArgumentIndex = 5;
+        private const byte OutputMessageFilePathArgumentIndex = 4;
+        private const byte RequiredArgumentCount = 5;
 
         public struct ReturnValues
         {
@@ -54,18 +54,17 @@ namespace ScriptUpdater
                 return 0;
             }
 
-            // LastValidArgumentIndex is used as a count here: five arguments, indexes 0 to 4, are
-            // required. Any extra arguments are ignored.
-            if (args.Length < LastValidArgumentIndex)
+            // Five arguments, indexes 0 to 4, are required. Any extra arguments are ignored.
+            if (args.Length < RequiredArgumentCount)
             {
-                Console.Error.WriteLine("Too few arguments provided to ScriptUpdater. Expected {0} (unity editor path, output path, configuration sources regex filter and response file path ) got {1} ({2})", LastValidArgumentIndex, args.Length, string.Join(",", args));
+                Console.Error.WriteLine("Too few arguments provided to ScriptUpdater. Expected {0} (unity editor path, output path, configuration sources regex filter and response file path ) got {1} ({2})", RequiredArgumentCount, args.Length, string.Join(",", args));
                 return ReturnValues.InvalidCommandLineArguments;
             }
 
             // The response file is parsed before the logger exists, so a parse failure here
             // escapes Main without the InternalError handling below.
             var responseFile = Profile(() => CompilerResponseFileParser.Parse(new StreamReader(args[ResponseFileArgumentIndex].Unquote())), out var responseFileParseTime);
-            var logger = Utils.ConsoleListenerWithLogLevelFromEnvironmentVarFor("Script Updater", args[OutputMessageFilePath], LogLevel.Verbose);
+            var logger = Utils.ConsoleListenerWithLogLevelFromEnvironmentVarFor("Script Updater", args[OutputMessageFilePathArgumentIndex], LogLevel.Verbose);
             var configProvider = Profile(() => ConfigurationProviderFor(responseFile, new Regex(args[ConfigurationSourcesFilterArgumentIndex].Unquote(), RegexOptions.Compiled), logger), out var collectConfigTime);
 
             using (var csharpUpdater = new CSharpUpdater.CSharpUpdater(configProvider, logger: logger))
