@@ -51,7 +51,7 @@ namespace ScriptUpdater
             if (args.Length == 2 && args[0] == "--dump-config")
             {
                 DumpConfiguration(args[1]);
-                return 0;
+                return ReturnValues.Success;
             }
 
             // Five arguments, indexes 0 to 4, are required. Any extra arguments are ignored.
@@ -147,7 +147,7 @@ namespace ScriptUpdater
             int returnValue = SaveUpdatedSourcesAndReportTiming(output, outputPath, responseFile.OutputAssemblyPath, stopwatch.ElapsedMilliseconds, responseFileParseTime, collectConfigTime, updater.VisitedSourcesCount, responseFile.SourceFiles.Count());
             // The same-project status is reported only when saving succeeded, so AccessDenied or
             // ErrorSavingScript always takes precedence over it.
-            if (returnValue == 0 && updater.SkippedUpdatesInSameProject)
+            if (returnValue == ReturnValues.Success && updater.SkippedUpdatesInSameProject)
                 returnValue = ReturnValues.UpdatesToFilesInSameProjectWereNotApplied;
             return returnValue;
         }
@@ -198,7 +198,7 @@ namespace ScriptUpdater
             // With nothing modified, no updates.txt is written at all, not even an empty one, and
             // the result is Success.
             if (!output.Any())
-                return 0;
+                return ReturnValues.Success;
             
             var savedScriptPaths = new List<(string savedScriptPath, string originalPath)>();
             foreach (var source in output)
