@@ -204,8 +204,8 @@ namespace ScriptUpdater
             foreach (var source in output)
             {
                 // Math.Abs keeps the prefix free of a leading minus, but Math.Abs(int.MinValue)
-                // throws OverflowException, which the general catch below reports as
-                // ErrorSavingScript. The hash prefix separates sources that share a file name but
+                // throws OverflowException, outside the try below, which Main reports as
+                // InternalError. The hash prefix separates sources that share a file name but
                 // live in different folders.
                 var scriptFileName = $"{Math.Abs(source.FileName.GetHashCode())}_{Path.GetFileName(source.FileName)}";
                 var updatedScriptPath = Path.Combine(outputPath, scriptFileName);
