@@ -17,6 +17,7 @@ namespace ScriptUpdater.Tests
 
         string Out => Path.Combine(dir, "out");
         string Script => Path.Combine(dir, "Hero.cs");
+        string Saved => Path.Combine(Out, $"{Math.Abs(Script.GetHashCode())}_Hero.cs");
 
         public void Dispose() => Directory.Delete(dir, true);
 
@@ -59,9 +60,8 @@ namespace ScriptUpdater.Tests
 
             Assert.Equal(0, Update(script, "-define:FAST\n-r:" + Engine));
 
-            var saved = Path.Combine(Out, $"{Math.Abs(Script.GetHashCode())}_Hero.cs");
-            Assert.Equal(script.Replace("Character", "Player").Replace("Jump", "Leap").Replace("Speed = 2", "Velocity = 2"), File.ReadAllText(saved));
-            Assert.Equal(saved + " => " + Script, File.ReadAllText(Path.Combine(Out, "updates.txt")));
+            Assert.Equal(script.Replace("Character", "Player").Replace("Jump", "Leap").Replace("Speed = 2", "Velocity = 2"), File.ReadAllText(Saved));
+            Assert.Equal(Saved + " => " + Script, File.ReadAllText(Path.Combine(Out, "updates.txt")));
             Assert.Contains("1 modified / 1 visited / 1 total (Temp/Game.dll)", stdout.ToString());
         }
 
@@ -99,7 +99,7 @@ namespace ScriptUpdater.Tests
             Assert.Contains("Error saving updated script", stderr.ToString());
 
             // A folder where the script goes makes the write fail as access denied.
-            Directory.CreateDirectory(Path.Combine(Out, $"{Math.Abs(Script.GetHashCode())}_Hero.cs"));
+            Directory.CreateDirectory(Saved);
             Assert.Equal(2, Update(script, "-r:" + Engine));
             Assert.Contains("Unable to save updated script", stderr.ToString());
         }
